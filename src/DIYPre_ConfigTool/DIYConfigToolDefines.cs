@@ -30,7 +30,18 @@ namespace DIYPre_ConfigTool
         USBCOM_CRC_CHECK            = 0x41,
         USBCOM_WRITEEXTMEM          = 0x5A,
         USBCOM_WriteCloneInfo       = 0x5B,
-        USBCOM_TEST                 = 0x63
+        USBCOM_TEST                 = 0x63,
+
+        // Names under which the HID layer sends the commands above, and the commands added with it
+        USBCOM_CONF_QUERYBOARDDATA  = USBCOM_USB_QUERY,
+        USBCOM_CONF_UPDATE_DATA     = USBCOM_FW_UPDATE,
+        OEMUSBCOM_CONFIG            = USBCOM_SERIALNUMBER,
+        USBCOM_VOLUME_CALIBRATION   = USBCOM_CALIBRATIONFACTORS,
+        USBCOM_VOLUME_GAINSHIFT     = USBCOM_TEST_GAIN_SWITCH,
+        USBCOM_READLOGO             = 0x09,
+        OEMUSBCOM_UPDATELOG         = 0x2C,
+        USBCOM_CONFIG_DATA          = 0x30,
+        USBCOM_WRITELOGO            = 0x5C
     }
 
     /// <summary>
@@ -77,6 +88,22 @@ namespace DIYPre_ConfigTool
     {
         public Stream data;
         public RemoteResult remoteResult;
+    };
+
+    /// <summary>
+    /// One line of the OEM customer list (OEMConfig.dat): the customer id and the URL of its
+    /// bundle.
+    /// </summary>
+    public class oemConfigRecord
+    {
+        public string oemId;
+        public string bundleUrl;
+
+        public oemConfigRecord(string oemId, string bundleUrl)
+        {
+            this.oemId = oemId;
+            this.bundleUrl = bundleUrl;
+        }
     };
 
     /// <summary>

@@ -16,7 +16,7 @@ namespace DIYPre_ConfigTool
         private Stopwatch _stopWatch = null;
         private bool _abortUpdate;
         private const string _serialNumberEmptyText = "Please enter a valid serialnumber";
-        private ScreenLayout _ScreenLayout = null;
+        private ScreenLayout _ScreenLayout;
 
         /// <summary>
         /// Stops the timer from StartTimer and formats all 65 report bytes with the elapsed time.

@@ -239,7 +239,7 @@ namespace DIYPre_ConfigTool
             {
                 switch (productId)
                 {
-                    case (ushort)HidDeviceLogic.USBProductIDs.PRODID_RENRITRO:
+                    case (ushort)HidDeviceLogic.USBProductIDs.PRODID_HPX:
                         // Check if in bootloader mode
                         if (serialNumber != null)
                         {

@@ -156,7 +156,7 @@ namespace DIYPre_ConfigTool
                     using (var client = new HttpClient())
                     {
                         Stream inStream = null;
-                        var response = await client.GetAsync("https://updates.vendor.example/preamp/" + aFilename);
+                        var response = await client.GetAsync((Environment.GetEnvironmentVariable("PREAMP_UPDATE_URL") ?? "https://updates.vendor.example/preamp/") + aFilename);
 
                         response.EnsureSuccessStatusCode();
 

@@ -38,4 +38,19 @@ namespace HIDInterface
 
     // defines the method signature of the OnAttachDetach event
     public delegate void attachDetachEvent(HidDeviceLogic device, AttachDetachEnum attachDetached);
+
+    /// <summary>
+    /// The attach or detach that HidScanner posts to the UI thread.
+    /// </summary>
+    public class AttachDetachInfo
+    {
+        public HidDeviceLogic device;
+        public AttachDetachEnum attachDetached;
+
+        public AttachDetachInfo(HidDeviceLogic device, AttachDetachEnum attachDetached)
+        {
+            this.device = device;
+            this.attachDetached = attachDetached;
+        }
+    };
 }

@@ -135,6 +135,15 @@ namespace HIDInterface
             AL_RIGHT = 1,
             AL_CENTER = 2
         }
+
+        /// <summary>
+        /// Values of GetModuleStatus: I2C_NO_ERROR (0) is a module that is present and runs its
+        /// application.
+        /// </summary>
+        public static class BusSlaveErrorCode
+        {
+            public const int I2C_NO_ERROR = 0;
+        }
         #endregion
 
         #region Member variable declarations
@@ -805,7 +814,7 @@ namespace HIDInterface
             get { return _usbPath; }
         }
 
-        public bool CheckUpdateNecessary(ref string whatUpdateVersion)
+        public bool CheckUpdateNecessary(out string whatUpdateVersion)
         {
             // Compared field by field: major first, then minor, then build. The new fields are -1
             // until UpdateUpdateVersionInfo runs, so no update is reported before that.
@@ -1954,7 +1963,7 @@ namespace HIDInterface
                                 {
                                     if (progressUpdate != null)
                                     {
-                                        progressUpdate(_ProgressMin, _ProgressMax, ++_progressValue, CurrentUpdateModule, 50.0 * (double)(++moduleLineCounter) / lines.Count());
+                                        UserCancelled = progressUpdate(_ProgressMin, _ProgressMax, ++_progressValue, CurrentUpdateModule, 50.0 * (double)(++moduleLineCounter) / lines.Count());
                                     }
                                 }
                                 else
