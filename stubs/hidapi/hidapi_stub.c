@@ -105,7 +105,7 @@ struct module {
     int fitted;
     int bootloader;
     int bluetooth;
-    int spi_session;                /* the session programs SPI memory, not the application */
+    int program_type;               /* of the session's first program-type record (0x81) */
     int nr_of_records;
     int nr_verified;
     int verify_failed;
@@ -250,7 +250,7 @@ static void clear_records(struct module *mod)
     mod->nr_of_records = 0;
     mod->nr_verified = 0;
     mod->verify_failed = 0;
-    mod->spi_session = 0;
+    mod->program_type = 0;
 }
 
 /*
@@ -272,12 +272,13 @@ static int update_module(int m, int sub_command, const unsigned char *rec)
         length = rec[0] + 5;
         if (mod->nr_of_records >= MAX_RECORDS)
             return CCMD_COMMAND_ERROR;
-        if (mod->nr_of_records == 0 && rec[3] == 0x81 && (rec[4] & 0x0F) == 0x02)
-            mod->spi_session = 1;   /* PGM_FRONT_SPI_MEMORY / PGM_DIGIN_SPI_MEMORY */
+        if (rec[3] == 0x81 && mod->program_type == 0)
+            mod->program_type = rec[4];
         mod->records[mod->nr_of_records] = malloc(length);
         memcpy(mod->records[mod->nr_of_records++], rec, length);
         /* SPI memory is written beside the application, which runs again after the last record */
-        if (mod->spi_session && rec[3] == 0x01 && m != MOD_MAIN)
+        /* (PGM_FRONT_SPI_MEMORY, PGM_DIGIN_SPI_MEMORY) */
+        if ((mod->program_type & 0x0F) == 0x02 && rec[3] == 0x01 && m != MOD_MAIN)
             mod->bootloader = 0;
         return 0;
     case USC_VERIFY:
