@@ -173,15 +173,13 @@ namespace DIYPre_ConfigTool.Tests
         [Fact]
         public void ClosingTheProgramReleasesTheBus()
         {
-            Ui.Run(() =>
+            Ui.RunProgram(mainForm =>
             {
-                Files.UseFreshApplicationData();
-                new MainForm();
-                Ui.WaitFor(() => Program.mainController.connectedDevices.Count == 1, "the scanner");
-                HidDeviceLogic device = Program.mainController.connectedDevices[0];
-                Assert.True(device.SetMainBusController());
-                Program.mainController.Close();
+                HidDevice device = Ui.WaitForPreampWindow(mainForm);
+                Assert.True(device.IsBusMaster(HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_MAIN));
+                Ui.Run(mainForm.Close);
                 Assert.False(device.IsConnected && Program.mainController.HIDDriver.IsScanning);
+                Assert.Empty(Program.mainController.connectedDevices);
             });
             HidDevice again = Preamp.Attach();
             try

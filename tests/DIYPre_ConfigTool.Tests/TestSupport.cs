@@ -78,21 +78,38 @@ namespace DIYPre_ConfigTool.Tests
 
     static class Ui
     {
+        // Mono's WindowsFormsSynchronizationContext posts to the thread of the first one made, so
+        // all windows of the test run live on one UI thread, as in the program.
+        private static readonly Lazy<SynchronizationContext> _uiContext = new Lazy<SynchronizationContext>(() =>
+        {
+            SynchronizationContext context = null;
+            ManualResetEvent ready = new ManualResetEvent(false);
+            Thread ui = new Thread(() =>
+            {
+                Application.EnableVisualStyles();
+                new Control().CreateControl();
+                context = SynchronizationContext.Current;
+                ready.Set();
+                Application.Run();
+            });
+            ui.IsBackground = true;
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            ready.WaitOne();
+            return context;
+        });
+
         /// <summary>
-        /// Runs code that creates controls on a thread of its own, so nothing posted to a UI
-        /// context outlives the test.
+        /// Runs code that creates or uses controls on the UI thread and waits for it.
         /// </summary>
         public static void Run(Action body)
         {
             Exception failure = null;
-            Thread thread = new Thread(() =>
+            _uiContext.Value.Send(delegate
             {
                 try { body(); }
                 catch (Exception e) { failure = e; }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
+            }, null);
             if (failure != null)
             {
                 ExceptionDispatchInfo.Capture(failure).Throw();
@@ -100,8 +117,9 @@ namespace DIYPre_ConfigTool.Tests
         }
 
         /// <summary>
-        /// Starts the program as Program.Main does (hid_init, the main window's message loop) and
-        /// closes the main window after the body.
+        /// Starts the program as Program.Main does (hid_init, then the main window) with no update
+        /// bundle to offer, and closes the main window after the body, which ends the program's
+        /// scanner and devices. The body runs on the test thread.
         /// </summary>
         public static void RunProgram(Action<MainForm> body)
         {
@@ -109,25 +127,22 @@ namespace DIYPre_ConfigTool.Tests
             Environment.SetEnvironmentVariable("PREAMP_UPDATE_URL", "http://127.0.0.1:9/");
             HidApi.hid_init();
             MainForm mainForm = null;
-            ManualResetEvent shown = new ManualResetEvent(false);
-            Thread ui = new Thread(() =>
+            Run(() =>
             {
-                Application.EnableVisualStyles();
                 mainForm = new MainForm();
-                mainForm.Shown += delegate { shown.Set(); };
-                Application.Run(mainForm);
+                mainForm.Show();
             });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
-            Assert.True(shown.WaitOne(20000));
             try
             {
                 body(mainForm);
             }
             finally
             {
-                mainForm.Invoke((MethodInvoker)mainForm.Close);
-                ui.Join(20000);
+                Run(() => { if (!mainForm.IsDisposed) mainForm.Close(); });
+                Thread.Sleep(500);
+                Run(() => { });
+                Files.UseFreshApplicationData();
+                Environment.SetEnvironmentVariable("PREAMP_UPDATE_URL", "http://127.0.0.1:9/");
             }
         }
 
@@ -144,6 +159,25 @@ namespace DIYPre_ConfigTool.Tests
                 Assert.True(watch.ElapsedMilliseconds < timeoutMsecs, "timed out waiting for " + what);
                 Thread.Sleep(50);
             }
+        }
+
+        /// <summary>
+        /// Waits until the program's scanner has attached the preamp and its window is shown, and
+        /// until that window's start-up (the device queries of its timer) has run.
+        /// </summary>
+        public static HidDevice WaitForPreampWindow(MainForm mainForm)
+        {
+            HidDevice device = null;
+            WaitFor(() =>
+            {
+                device = Program.mainController.connectedDevices.OfType<HidDevice>().FirstOrDefault(d => d.IsConnected);
+                return device != null && device.EditForm != null && Invoke(mainForm, () => device.EditForm.Visible);
+            }, "the preamp's window");
+            if (device.EditForm is EditDIYPREAMPForm)
+            {
+                WaitFor(() => Items(device.EditForm, "lbDeviceInfo").Any(s => s.StartsWith("Number of times switched on")), "the window's start-up");
+            }
+            return device;
         }
 
         public static string[] Items(Form form, string listBoxName)
