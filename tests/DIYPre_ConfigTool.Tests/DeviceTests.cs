@@ -178,7 +178,7 @@ namespace DIYPre_ConfigTool.Tests
                 HidDevice device = Ui.WaitForPreampWindow(mainForm);
                 Assert.True(device.IsBusMaster(HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_MAIN));
                 Ui.Run(mainForm.Close);
-                Assert.False(device.IsConnected && Program.mainController.HIDDriver.IsScanning);
+                Assert.False(Program.mainController.HIDDriver.IsScanning);
                 Assert.Empty(Program.mainController.connectedDevices);
             });
             HidDevice again = Preamp.Attach();
