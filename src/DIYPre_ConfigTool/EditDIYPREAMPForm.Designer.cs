@@ -191,6 +191,7 @@ namespace DIYPre_ConfigTool
             // lbDeviceInfo
             // 
             this.lbDeviceInfo.BackColor = System.Drawing.SystemColors.ButtonHighlight;
+            this.lbDeviceInfo.ForeColor = System.Drawing.SystemColors.WindowText;
             this.lbDeviceInfo.Font = new System.Drawing.Font("Consolas", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.lbDeviceInfo.FormattingEnabled = true;
             this.lbDeviceInfo.ItemHeight = 17;
