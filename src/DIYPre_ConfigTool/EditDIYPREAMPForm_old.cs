@@ -664,7 +664,16 @@ namespace DIYPre_ConfigTool
             else
             {
                 _Owner.LastUpdateResultStr = "Unable to contact front panel";
+                _Owner.LastUpdateResult = HidDeviceLogic.UpdateResult.CCMD_MODULE_SETUP_FAILURE;
                 updateFinishedWithError = true;
+            }
+            // A start that failed before any module was updated is ended here, with its reason in
+            // the update log; a bundle with nothing for this preamp is logged as nothing to do.
+            if (updateFinishedWithError && _Owner.UpdateStarted)
+            {
+                if ((int)_Owner.LastUpdateResult >= 0) _Owner.LastUpdateResult = HidDeviceLogic.UpdateResult.CCMD_NOTHING_TO_DO;
+                _Owner.AddToLog(_Owner.LastUpdateResultStr);
+                EndUpdate(false);
             }
             _Owner.RemoveCacheData();
             return (!updateFinishedWithError);
@@ -755,6 +764,7 @@ namespace DIYPre_ConfigTool
             else
             {
                 updateFinishedWithError = true;
+                EndUpdate(false);
             }
             _Owner.RemoveCacheData();
             bSelectUpdatefileAndUpdate.Enabled = true;
@@ -2165,7 +2175,8 @@ namespace DIYPre_ConfigTool
 
         private void edSerialNumber_TextChanged(object sender, EventArgs e)
         {
-            bSetSerialNumber.Enabled = edSerialNumber.Text.Length > 0;
+            // The prompt shown for an empty serial is not a serial number.
+            bSetSerialNumber.Enabled = edSerialNumber.Text.Length > 0 && edSerialNumber.Text != _serialNumberEmptyText;
             bSetSerialNumber.BackColor = System.Drawing.SystemColors.ButtonHighlight;
         }
 

@@ -199,14 +199,14 @@ namespace DIYPre_ConfigTool
         /// Builds "VVVV.PPPP.serial" with the character at index 4 removed. CreateNewHidDevice
         /// reads that character as the bootloader marker, so the bootloader and application of one
         /// unit get the same key. Example: vendor 0x0001, product 0x0002, serial "ABCDBEF" gives
-        /// "0001.0002.ABCDEF". The serial must be at least 5 characters long. Every device without
-        /// a serial shares the one fixed key.
+        /// "0001.0002.ABCDEF". A serial shorter than 5 characters is used whole. Every device
+        /// without a serial shares the one fixed key.
         /// </summary>
         private string CreateKey(ushort vendorId, ushort productId, string serialNumber)
         {
             if(serialNumber != null)
             {
-                string truncatedSerial = serialNumber.Substring(0, 4) + serialNumber.Substring(5);
+                string truncatedSerial = (serialNumber.Length > 4) ? serialNumber.Substring(0, 4) + serialNumber.Substring(5) : serialNumber;
                 return string.Format("{0:X4}.{1:X4}.{2}", vendorId, productId, truncatedSerial);
             }
             else
@@ -228,8 +228,8 @@ namespace DIYPre_ConfigTool
 
         /// <summary>
         /// Chooses the device class from vendor and product ID. For known products, a 'B' at serial
-        /// index 4 selects the bootloader class; any other serial, or no serial, selects the main
-        /// class. Unknown devices fall back to the generic HidDevice.
+        /// index 4 selects the bootloader class; any other serial, a shorter one or none, selects
+        /// the main class. Unknown devices fall back to the generic HidDevice.
         /// </summary>
         protected override HidDeviceLogic CreateNewHidDevice(IntPtr deviceHandle, ushort vendorId, ushort productId, string serialNumber, string path, uint usbPacketLen)
         {
@@ -241,7 +241,7 @@ namespace DIYPre_ConfigTool
                 {
                     case (ushort)HidDeviceLogic.USBProductIDs.PRODID_HPX:
                         // Check if in bootloader mode
-                        if (serialNumber != null)
+                        if (serialNumber != null && serialNumber.Length > 4)
                         {
                             if (serialNumber.Substring(4, 1) == "B") // check bootloader
                                 newHwDevice = new DiyPre_MainBootloader_HidDevice(deviceHandle, vendorId, productId, path, usbPacketLen);
@@ -254,7 +254,7 @@ namespace DIYPre_ConfigTool
                             newHwDevice = new DiyPre_Main_HidDevice(deviceHandle, vendorId, productId, path, usbPacketLen);
                         break;
                     case (ushort)HidDeviceLogic.USBProductIDs.PRODID_OEM:
-                        if (serialNumber != null)
+                        if (serialNumber != null && serialNumber.Length > 4)
                         {
                             if (serialNumber.Substring(4, 1) == "B") // check bootloader
                                 newHwDevice = new DiyPre_MainBootloader_HidDevice(deviceHandle, vendorId, productId, path, usbPacketLen);

@@ -205,8 +205,12 @@ namespace DIYPre_ConfigTool
                         }
                     }
                 }
+                else
+                {
+                    result = false;                 // nothing downloaded
+                }
             }
-            catch (HttpRequestException)
+            catch (Exception)                       // an HTTP error, a timeout or a cancelled download
             {
                 result = false;
             }
@@ -498,7 +502,12 @@ namespace DIYPre_ConfigTool
             }
             else if (oldBakFileExists)
             {
+               // the backup bundle is offered instead, with its own file and version
                _bundleFilePath = bakFolderPath;
+               _updateInfoFilename = bakUpdateInfoFilename;
+               _newMajorVersion = _lastMajorVersion;
+               _newMinorVersion = _lastMinorVersion;
+               _newBuildVersion = _lastBuildVersion;
             }
             return result;
         }

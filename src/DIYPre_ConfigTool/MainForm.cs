@@ -272,7 +272,7 @@ namespace DIYPre_ConfigTool
                 case AttachDetachEnum.AD_DETACHED:
                     // A detach while a non-main module is being updated marks the update as
                     // interrupted. A detach during a main-module update is not flagged.
-                    if((this._updateStarted == true) && (device.CurrentUpdateModule != HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_MAIN))
+                    if((device.UpdateStarted == true) && (device.CurrentUpdateModule != HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_MAIN))
                         this._updateInterrupted = true; // Update interrupted. device hidden at attach
                     // The detached device's edit form can no longer be restored.
                     _lastHiddenDevice = null;
@@ -284,6 +284,7 @@ namespace DIYPre_ConfigTool
                     if(nrOfDevices > 0 )
                         nrOfDevices--;
                     this.Show();
+                    MainForm_Shown(this, EventArgs.Empty);
                     break;
             }
             lblNrOfDevicesConnected.Text = nrOfDevices.ToString();
@@ -342,8 +343,8 @@ namespace DIYPre_ConfigTool
 
         private void MainForm_Shown(object sender, EventArgs e)
         {
-            // Shown is raised again when the form reappears after a detach, so the
-            // interrupted-update warning appears then.
+            // Shown is raised on the first display only; the detach handler calls this again once
+            // it has shown the form, so the interrupted-update warning appears then.
             if (this._updateInterrupted == true)
                 MessageBox.Show("It appears that the DIYPREAMP update is interrupted. Please re-attach the pre-amp and restart the update procedure", "DIYPREAMP removed", MessageBoxButtons.OK, MessageBoxIcon.Error);
             

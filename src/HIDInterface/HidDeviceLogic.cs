@@ -153,7 +153,7 @@ namespace HIDInterface
         /// <summary>
         /// await this semaphore as an indication for the availability of new data (read asynchronously)
         /// </summary>
-        private static SemaphoreSlim _dataPacketReceived = new SemaphoreSlim(0, 1);
+        private SemaphoreSlim _dataPacketReceived = new SemaphoreSlim(0, 1);
 
         /// <summary>
         /// usb read wait time in msec.
@@ -163,7 +163,7 @@ namespace HIDInterface
         /// <summary>
         /// Set when an SendUsbCommand expects data from the tool
         /// </summary>
-        private static SemaphoreSlim _dataPacketTransmit = new SemaphoreSlim(0, 1);
+        private SemaphoreSlim _dataPacketTransmit = new SemaphoreSlim(0, 1);
 
         private Thread _readThread;
         private IntPtr _deviceHandle;
@@ -1018,11 +1018,16 @@ namespace HIDInterface
                     // check if we lost the device handle to the device
                     else if (readeBytes < 0)
                     {
-                        // A negative hid_read_timeout result is taken as loss of the device. From
+                        // A negative hid_read_timeout result is taken as loss of the device. Its
+                        // handle is closed, under the send lock so no write uses it meanwhile. From
                         // then on IsConnected is false and the loop only sleeps until _asyncReadOn
                         // is cleared.
-                        _deviceConnected = false;
-                        _deviceHandle = IntPtr.Zero;
+                        lock (sendUsbLock)
+                        {
+                            _deviceConnected = false;
+                            HidApi.hid_close(_deviceHandle);
+                            _deviceHandle = IntPtr.Zero;
+                        }
                     }
                 }
                 else
@@ -1269,6 +1274,10 @@ namespace HIDInterface
                     {
                         binLine[binLineIndex + 4] = (byte)(Checksum & 0xFF);    // also provide correct checksum to the C code
                         result = SendUpdateBinaryLine(deviceAddress, binLine, aProgramMode);
+                    }
+                    else
+                    {
+                        result = UpdateResult.CCMD_HEX_REC_CRC_ERROR;
                     }
                 }
                 catch
@@ -1542,8 +1551,9 @@ namespace HIDInterface
 
         public bool IsBusMaster(ModuleHardwareAddress hwAddress)
         {
-            // Bit 0x20 of the status byte is the bus-master flag.
-            return (this.RetrieveBoardStatus(hwAddress) & 0x20) != 0;
+            // Bit 0x20 of the status byte is the bus-master flag. No reply (-1) is not bus master.
+            int boardStatus = this.RetrieveBoardStatus(hwAddress);
+            return (boardStatus >= 0) && ((boardStatus & 0x20) != 0);
         }
 
         public bool HasBluetoothModule()
@@ -1944,10 +1954,16 @@ namespace HIDInterface
                                             updateStr += ", SPI memory";
                                         break;
                                     case "40":                                // PGM_PHONO_PIC
-                                        OK = ReturnFalseAndSetUpdateResult(ModuleAddressToStr(CurrentUpdateModule));     // expected module did not match the containing module in the datafile
+                                        if (CurrentUpdateModule != ModuleHardwareAddress.HW_ADDRESS_PHONO)
+                                        {
+                                            OK = ReturnFalseAndSetUpdateResult(ModuleAddressToStr(CurrentUpdateModule));     // expected module did not match the containing module in the datafile
+                                        }
                                         break;
                                     case "50":                                // PGM_EQ_PIC
-                                        OK = ReturnFalseAndSetUpdateResult(ModuleAddressToStr(CurrentUpdateModule));
+                                        if (CurrentUpdateModule != ModuleHardwareAddress.HW_ADDRESS_EQ)
+                                        {
+                                            OK = ReturnFalseAndSetUpdateResult(ModuleAddressToStr(CurrentUpdateModule));
+                                        }
                                         break;
                                     default:
                                         break;
@@ -1990,6 +2006,10 @@ namespace HIDInterface
                         updateStr += " => SUCCESS";
                         AddToLog(updateStr);
                     }
+                }
+                else
+                {
+                    OK = false;                                      // the module was not prepared, nothing was sent
                 }
             }
             else
@@ -2841,7 +2861,7 @@ namespace HIDInterface
                                             eBytes.Clear();
                                             List<string> hexBytes = inFileLine.Split(' ').ToList();
                                             // Lines of 10 characters or fewer mark the file as
-                                            // faulty but are not sent.
+                                            // faulty, and a faulty file is not sent.
                                             if (inFileLine.Length > 10)           // this is a data-line (10 is minimum length for a limit indicator (:..0000) )
                                             {
                                                 ihLines.Add(inFileLine);          // add the line
@@ -2886,17 +2906,20 @@ namespace HIDInterface
                                     ihLines.Insert(0, CreateHexLine(0, buffer, IntelHexRecordType.INTEL_HEX_INFO_TYPE, 16));
                                     // these lines form the intel-hex header, which will be added separately, without line length information
 
-                                    result = true;
-                                    // and send
-                                    for (int ix = 0; ix < ihLines.Count; ix++)
+                                    // and send, unless the file was faulty; the first line that fails ends it
+                                    for (int ix = 0; ix < ihLines.Count && result; ix++)
                                     {
-                                        if (SendUpdateHexLine(ModuleHardwareAddress.HW_ADDRESS_FRONT, ihLines[ix], true) == UpdateResult.CCMD_OK)
+                                        if (SendUpdateHexLine(ModuleHardwareAddress.HW_ADDRESS_FRONT, ihLines[ix], true) != UpdateResult.CCMD_OK)
                                         {
-                                            result = true;
+                                            result = false;
                                         }
                                     }
                                 }
                             }
+                        }
+                        else
+                        {
+                            result = false;                                 // the front did not take the init command
                         }
                     }
                     else
@@ -2987,19 +3010,22 @@ namespace HIDInterface
                                     ihLines.Insert(0, CreateHexLine(0, buffer, IntelHexRecordType.INTEL_HEX_INFO_TYPE, 16));
                                     // these lines form the intel-hex header, which will be added separately, without line length information
 
-                                    result = true;
-                                    // and send
-                                    for (int ix = 0; ix < ihLines.Count; ix++)
+                                    // and send, unless the file was faulty; the first line that fails ends it
+                                    for (int ix = 0; ix < ihLines.Count && result; ix++)
                                     {
-                                        if (SendUpdateHexLine(ModuleHardwareAddress.HW_ADDRESS_DIGIN, ihLines[ix], true) == UpdateResult.CCMD_OK)
+                                        if (SendUpdateHexLine(ModuleHardwareAddress.HW_ADDRESS_DIGIN, ihLines[ix], true) != UpdateResult.CCMD_OK)
                                         {
-                                            result = true;
+                                            result = false;
                                         }
                                     }
                                 }
                             }
 
                        }
+                        else
+                        {
+                            result = false;                                 // the DIGIN did not take the init command
+                        }
                     }
                     else
                     {

@@ -46,6 +46,8 @@ namespace HIDInterface
 
         private Thread _scannerThread;
         private volatile bool _asyncScanOn = false;
+        // Held by a scan pass and by every walk of the device list from another thread.
+        private readonly object _deviceListLock = new object();
         #endregion
 
         #region Properties ...
@@ -80,9 +82,12 @@ namespace HIDInterface
             outBuf[1] = 1;
             outBuf[2] = 0x02;
 
-            foreach(var device in _hidDevices)
+            lock (_deviceListLock)
             {
-                device.ReadAfterWriteUsbCommand(ref outBuf, ref inBuf, 100);
+                foreach(var device in _hidDevices)
+                {
+                    device.ReadAfterWriteUsbCommand(ref outBuf, ref inBuf, 100);
+                }
             }
         }
 
@@ -98,7 +103,8 @@ namespace HIDInterface
         public static bool ScanOnce(ushort vid, ushort pid)
         {
             IntPtr pUsblist = HidApi.hid_enumerate(vid, pid);
-            return true;
+            HidApi.hid_free_enumeration(pUsblist);
+            return pUsblist != IntPtr.Zero;
         }
         #endregion
 
@@ -118,7 +124,8 @@ namespace HIDInterface
         public void StopAsyncScan()
         {
             // Only clears the flag; the thread quits after its current pass and sleep, and this
-            // call does not wait for it.
+            // call does not wait for it. A thread that a later StartAsyncScan has replaced quits
+            // as well.
             _asyncScanOn = false;
         }
 
@@ -141,11 +148,14 @@ namespace HIDInterface
         {
             StopAsyncScan();
             // Removes from the front until the list is empty, closing each device before it leaves
-            // the list.
-            while (_hidDevices.Count > 0)
+            // the list. A scan pass still running finishes first.
+            lock (_deviceListLock)
             {
-                _hidDevices[0].Close(); // request to close
-                _hidDevices.RemoveAt(0);
+                while (_hidDevices.Count > 0)
+                {
+                    _hidDevices[0].Close(); // request to close
+                    _hidDevices.RemoveAt(0);
+                }
             }
         }
         #endregion
@@ -260,8 +270,9 @@ namespace HIDInterface
             Thread.CurrentThread.CurrentCulture = ci;
             Thread.CurrentThread.CurrentUICulture = ci;
 
-            while (_asyncScanOn)
+            while (_asyncScanOn && _scannerThread == Thread.CurrentThread)
             {
+                Monitor.Enter(_deviceListLock);
                 try
                 {
                     // Mark-and-sweep: every device is first assumed gone, enumeration clears the
@@ -294,6 +305,7 @@ namespace HIDInterface
                     }
                 }
                 catch (Exception) { _asyncScanOn = false; }
+                finally { Monitor.Exit(_deviceListLock); }
                 Thread.Sleep(_scanIntervalMillisecs);
             }
         }

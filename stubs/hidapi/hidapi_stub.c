@@ -9,7 +9,8 @@
  * through LD_LIBRARY_PATH.
  *
  * Environment: PREAMP_STUB_PID=2002 makes it the OEM product (default 2000);
- * PREAMP_STUB_BOOTLOADER=1 starts the main board in its bootloader (no valid application).
+ * PREAMP_STUB_BOOTLOADER=1 starts the main board in its bootloader (no valid application);
+ * PREAMP_STUB_SERIAL, read at each enumeration, replaces the board's USB serial.
  *
  * A request is the 65-byte buffer of the C# code: byte 1 is the command. A reply is read from
  * byte 1 on; byte 0 is left 0. State lives in memory for the life of the process.
@@ -199,6 +200,9 @@ static void restart_main_board(int into_bootloader)
 
 static const char *usb_serial(void)
 {
+    const char *serial = getenv("PREAMP_STUB_SERIAL");     /* a USB serial of the caller's choosing */
+    if (serial != NULL)
+        return serial;
     return g.modules[MOD_MAIN].bootloader ? "0509B1234" : "0509A1234";
 }
 

@@ -55,6 +55,17 @@ namespace DIYPre_ConfigTool.Tests
             try
             {
                 Assert.Equal("", device.ReadSerialNumberStr());
+                Ui.Run(() =>
+                {
+                    // the window's prompt for a serial can't be set as one
+                    System.Windows.Forms.Form window = device.CreateEditForm();
+                    System.Windows.Forms.Control serialNumber = window.Controls.Find("edSerialNumber", true)[0];
+                    System.Windows.Forms.Control set = window.Controls.Find("bSetSerialNumber", true)[0];
+                    serialNumber.Text = "Please enter a valid serialnumber";
+                    Assert.False(set.Enabled);
+                    serialNumber.Text = "PCB-0042";
+                    Assert.True(set.Enabled);
+                });
                 Assert.True(device.WriteSerialNumber("PCB-0042"));
                 Assert.Equal("PCB-0042", device.ReadSerialNumberStr());
             }
@@ -154,9 +165,18 @@ namespace DIYPre_ConfigTool.Tests
             string dir = Files.TempDir();
             string spiFile = Path.Combine(dir, "microphone.ihx");
             File.WriteAllLines(spiFile, Files.HexLines(0x22, 0x90).Skip(1).Take(3));
+            // a file with a line too short to be a record, and one with a record that fails its checksum
+            string faultyFile = Path.Combine(dir, "faulty.ihx");
+            File.WriteAllLines(faultyFile, new[] { ":0000", File.ReadAllLines(spiFile)[0] });
+            string corruptFile = Path.Combine(dir, "corrupt.ihx");
+            File.WriteAllLines(corruptFile, File.ReadAllLines(spiFile).Select(line => line.Substring(0, 9) + "FF" + line.Substring(11)));
             HidDevice device = Preamp.Attach();
             try
             {
+                Assert.False(device.SetFrontSPImemory(faultyFile));
+                Assert.False(device.SetDIGINSPImemory(faultyFile));
+                Assert.False(device.SetFrontSPImemory(corruptFile));
+                Assert.False(device.SetDIGINSPImemory(corruptFile));
                 Assert.True(device.SetFrontSPImemory(spiFile));
                 Assert.True(device.SetDIGINSPImemory(spiFile));
                 // the modules run their applications again after the memory data
@@ -167,6 +187,30 @@ namespace DIYPre_ConfigTool.Tests
             finally
             {
                 device.Close();
+            }
+        }
+
+        [Fact]
+        public void TwoOpenDevicesGetTheirOwnReplies()
+        {
+            HidDevice first = Preamp.Attach();
+            HidDeviceLogic second = new HidDeviceLogic(HidApi.hid_open_path(first.Path), first.VendorId, first.ProductId, first.Path, HidScannerLogic.USBPACKETLEN);
+            try
+            {
+                int[] answered = new int[2];
+                System.Threading.Tasks.Parallel.For(0, 2, d =>
+                {
+                    for (int i = 0; i < 200; i++)
+                    {
+                        if ((d == 0 ? first : second).HasBluetoothModule()) answered[d]++;
+                    }
+                });
+                Assert.Equal(new[] { 200, 200 }, answered);
+            }
+            finally
+            {
+                second.Close();
+                first.Close();
             }
         }
 

@@ -146,6 +146,36 @@ namespace DIYPre_ConfigTool.Tests
             }
         }
 
+        /// <summary>
+        /// Starts code on the UI thread that stops at a message box, and returns what it returns
+        /// once the box is closed.
+        /// </summary>
+        public static System.Threading.Tasks.Task<T> Start<T>(Func<T> body)
+        {
+            System.Threading.Tasks.TaskCompletionSource<T> done = new System.Threading.Tasks.TaskCompletionSource<T>();
+            _uiContext.Value.Post(delegate
+            {
+                try { done.SetResult(body()); }
+                catch (Exception e) { done.SetException(e); }
+            }, null);
+            return done.Task;
+        }
+
+        /// <summary>
+        /// Waits for the message box with the given title, as a user would see it, and clicks it
+        /// away.
+        /// </summary>
+        public static void CloseMessageBox(string title)
+        {
+            Form box = null;
+            WaitFor(() =>
+            {
+                Run(() => box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible));
+                return box != null;
+            }, "the message box \"" + title + "\"");
+            Run(box.Close);
+        }
+
         public static T Invoke<T>(Control control, Func<T> func)
         {
             return (T)control.Invoke(func);

@@ -99,6 +99,14 @@ namespace DIYPre_ConfigTool.Tests
                 Assert.False(device.BundleUpdate(null, ""));
                 Assert.Equal(HidDeviceLogic.UpdateResult.CCMD_WRONG_FILE_TYPE, device.LastUpdateResult);
 
+                // a FRONT image with a data byte changed after its checksum was made
+                string[] corrupt = Files.HexLines(0x20, 0x13);
+                corrupt[1] = corrupt[1].Substring(0, 9) + "FF" + corrupt[1].Substring(11);
+                File.WriteAllLines(Path.Combine(dir, "FRONT.hex"), corrupt);
+                Assert.True(device.DetermineUpdateStep(bundle, true));
+                Assert.False(device.BundleUpdate(null, ""));
+                Assert.Equal(HidDeviceLogic.UpdateResult.CCMD_HEX_REC_CRC_ERROR, device.LastUpdateResult);
+
                 // a verify of other data than was programmed
                 string[] programmed = Files.HexLines(0x20, 0x11);
                 string[] other = Files.HexLines(0x20, 0x12);
@@ -112,6 +120,35 @@ namespace DIYPre_ConfigTool.Tests
                 Assert.False(device.SignApplication(FRONT));
 
                 ProgramFront(device, programmed);
+            }
+            finally
+            {
+                device.Close();
+            }
+        }
+
+        [Fact]
+        public void UpdateThatCannotStartIsEndedWithTheButtonsBack()
+        {
+            string dir = Files.TempDir();
+            string bundle = Files.WriteBundle(dir, "1.3.0", "FRONT");
+            File.Delete(Path.Combine(dir, "FRONT.hex"));
+            HidDevice device = Preamp.Attach();
+            try
+            {
+                EditDIYPREAMPForm form = null;
+                Ui.Run(() => form = (EditDIYPREAMPForm)device.CreateEditForm());
+                System.Threading.Tasks.Task<bool> started = Ui.Start(() => form.StartUpdate(bundle));
+                Ui.CloseMessageBox("Update failed");
+                Assert.False(started.Result);
+                Assert.False(device.UpdateStarted);
+                Ui.Run(() =>
+                {
+                    Assert.True(form.Controls.Find("bSelectUpdatefileAndUpdate", true)[0].Enabled);
+                    Assert.True(form.Controls.Find("bStartMostRecentUpdate", true)[0].Enabled);
+                });
+                // the front waited in its bootloader for the update
+                ProgramFront(device, Files.HexLines(0x20, 0x20));
             }
             finally
             {

@@ -11,15 +11,30 @@ namespace DIYPre_ConfigTool.Tests
     /// </summary>
     public class WindowTests
     {
-        [Fact]
-        public void MainWindowShowsTheAttachedPreamp()
+        [Theory]
+        [InlineData(null)]
+        [InlineData("12")]      // a USB serial that ends before its bootloader mark
+        public void MainWindowShowsTheAttachedPreamp(string usbSerial)
+        {
+            System.Environment.SetEnvironmentVariable("PREAMP_STUB_SERIAL", usbSerial);
+            try
+            {
+                ShowsTheAttachedPreamp(usbSerial ?? Preamp.ApplicationSerial);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("PREAMP_STUB_SERIAL", null);
+            }
+        }
+
+        private static void ShowsTheAttachedPreamp(string usbSerial)
         {
             Ui.RunProgram(mainForm =>
             {
                 Ui.WaitForPreampWindow(mainForm);
                 Ui.WaitFor(() => Ui.Items(mainForm, "lbInfo").Any(s => s.StartsWith("Found DIGIN module")), "the module list");
                 string[] info = Ui.Items(mainForm, "lbInfo");
-                Assert.Contains("SerialNumber= " + Preamp.ApplicationSerial + "\r", info);
+                Assert.Contains("SerialNumber= " + usbSerial + "\r", info);
                 Assert.Contains("Mainboard application is running\r", info);
                 Assert.Contains("Bluetooth module installed\r", info);
                 Assert.Contains("Hardware version= 1.0\r", info);
