@@ -1096,8 +1096,9 @@ namespace HIDInterface
                 if (SendUsbCommand(ref outBuf))
                 {
                     // Wakes the read thread so it reads right after the write instead of at the
-                    // end of its 50 ms wait.
-                    _dataPacketTransmit.Release();
+                    // end of its 50 ms wait. A wake-up it has not taken yet, because it read the
+                    // last reply on its own poll, still stands and is not given twice.
+                    if (_dataPacketTransmit.CurrentCount == 0) _dataPacketTransmit.Release();
                     // Blocks for at most timeout ms. When nothing arrives,
                     // _readAfterWriteDataAvailable stays false and the method returns false with
                     // inBuf unchanged.
