@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using HIDInterface;
 using Xunit;
 
@@ -133,27 +134,25 @@ namespace DIYPre_ConfigTool.Tests
             string dir = Files.TempDir();
             string bundle = Files.WriteBundle(dir, "1.3.0", "FRONT");
             File.Delete(Path.Combine(dir, "FRONT.hex"));
-            HidDevice device = Preamp.Attach();
-            try
+            Ui.RunProgram(mainForm =>
             {
-                EditDIYPREAMPForm form = null;
-                Ui.Run(() => form = (EditDIYPREAMPForm)device.CreateEditForm());
-                System.Threading.Tasks.Task<bool> started = Ui.Start(() => form.StartUpdate(bundle));
-                Ui.CloseMessageBox("Update failed");
-                Assert.False(started.Result);
-                Assert.False(device.UpdateStarted);
-                Ui.Run(() =>
+                HidDevice device = Ui.WaitForPreampWindow(mainForm);
+                Form form = device.EditForm;
+                try
                 {
-                    Assert.True(form.Controls.Find("bSelectUpdatefileAndUpdate", true)[0].Enabled);
-                    Assert.True(form.Controls.Find("bStartMostRecentUpdate", true)[0].Enabled);
-                });
-                // the front waited in its bootloader for the update
-                ProgramFront(device, Files.HexLines(0x20, 0x20));
-            }
-            finally
-            {
-                device.Close();
-            }
+                    System.Threading.Tasks.Task<bool> started = Ui.Start(() => ((EditDIYPREAMPForm)form).StartUpdate(bundle));
+                    Ui.CloseMessageBox("Update failed");
+                    Assert.False(started.Result);
+                    Assert.False(device.UpdateStarted);
+                    Assert.True(Ui.Invoke(form, () => form.Controls.Find("bSelectUpdatefileAndUpdate", true)[0].Enabled));
+                    Assert.True(Ui.Invoke(form, () => form.Controls.Find("bStartMostRecentUpdate", true)[0].Enabled));
+                }
+                finally
+                {
+                    // the front waited in its bootloader for the update
+                    ProgramFront(device, Files.HexLines(0x20, 0x20));
+                }
+            });
         }
 
         [Fact]
