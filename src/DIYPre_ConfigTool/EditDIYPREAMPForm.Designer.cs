@@ -104,7 +104,7 @@ namespace DIYPre_ConfigTool
             this.bSelectUpdatefileAndUpdate.TabIndex = 0;
             this.bSelectUpdatefileAndUpdate.Text = "Select updatefile and update";
             this.bSelectUpdatefileAndUpdate.UseVisualStyleBackColor = false;
-            this.bSelectUpdatefileAndUpdate.Click += new System.EventHandler(this.button9_Click);
+            this.bSelectUpdatefileAndUpdate.Click += new System.EventHandler(this.bSelectUpdatefileAndUpdate_Click);
             // 
             // gbUpdate
             // 
@@ -368,7 +368,7 @@ namespace DIYPre_ConfigTool
             this.bReadAndSave.TabIndex = 9;
             this.bReadAndSave.Text = "Read and save";
             this.bReadAndSave.UseVisualStyleBackColor = false;
-            this.bReadAndSave.Click += new System.EventHandler(this.button1_Click);
+            this.bReadAndSave.Click += new System.EventHandler(this.bReadAndSave_Click);
             // 
             // lblBTNameSet
             // 

@@ -112,7 +112,7 @@ namespace DIYPre_ConfigTool
         /// Manual bundle update. The chosen file is set as the forced bundle before versions are
         /// extracted, so the version labels describe that file.
         /// </summary>
-        private void button9_Click(object sender, EventArgs e)
+        private void bSelectUpdatefileAndUpdate_Click(object sender, EventArgs e)
         {
             using (OpenFileDialog openFileDialog = new OpenFileDialog())
             {
@@ -1678,7 +1678,7 @@ namespace DIYPre_ConfigTool
         /// file. Nothing is written unless every read succeeds. An empty name counts as a failed
         /// read, so a device with a blank name cannot be cloned.
         /// </summary>
-        private void button1_Click(object sender, EventArgs e)
+        private void bReadAndSave_Click(object sender, EventArgs e)
         {
             saveFileDialog1.Filter = "Clone data files (*.cln)|*.cln";
             if (saveFileDialog1.ShowDialog() == DialogResult.OK) 
