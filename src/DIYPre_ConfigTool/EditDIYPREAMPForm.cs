@@ -53,7 +53,7 @@ namespace DIYPre_ConfigTool
             _stopWatch = System.Diagnostics.Stopwatch.StartNew();
         }
 
-        private int _lastModuleUpdatProgress = -1;
+        private int _lastModuleUpdateProgress = -1;
 
         public EditDIYPREAMPForm(DiyPre_Main_HidDevice aHidDevice)
         {
@@ -92,13 +92,13 @@ namespace DIYPre_ConfigTool
                 progressValue = maxValue;
             }
             pbUpdate.Value = progressValue;
-            if (_lastModuleUpdatProgress != (int)moduleProgress)
+            if (_lastModuleUpdateProgress != (int)moduleProgress)
             {
                 // The title is redrawn only when the whole-percent value changes, to limit
                 // repaints during the transfer.
                 gbUpdate.Text = string.Format("Update {0} module ({1,1:N0}%)", _Owner.ModuleAddressToStr(_Owner.CurrentUpdateModule), moduleProgress);
             }
-            _lastModuleUpdatProgress = (int)moduleProgress;
+            _lastModuleUpdateProgress = (int)moduleProgress;
 
             // The update runs on the UI thread, so this pumps messages to repaint and to let a
             // Cancel click set _abortUpdate. Any other enabled button could also be clicked here

@@ -162,25 +162,25 @@ namespace DIYPre_ConfigTool
                 theKey = CreateKey(changedDevice.VendorId, changedDevice.ProductId, changedDevice.SerialnumberString);
                 // A hit means this unit was seen before in this session, so its update state is
                 // copied onto the fresh device object.
-                ParameterPassClass ExtraInfoClassInstance = ListParameter(theKey);
-                if (ExtraInfoClassInstance != null)
+                ParameterPassClass storedParameters = ListParameter(theKey);
+                if (storedParameters != null)
                 {
-                    changedDevice.BundleUpdateFilename = ExtraInfoClassInstance.UpdateBundleFilename;
-                    changedDevice.ModuleUpdateFilename = ExtraInfoClassInstance.UpdateDataFilename;
-                    changedDevice.CurrentUpdateModule = ExtraInfoClassInstance.UpdateHardwareAddress;
-                    changedDevice.LastUpdateResultStr = ExtraInfoClassInstance.LastUpdateResultStr;
-                    changedDevice.LastUpdateResult = ExtraInfoClassInstance.LastUpdateResult;
-                    changedDevice.ProgressMin = ExtraInfoClassInstance.ProgressMin;
-                    changedDevice.ProgressMax = ExtraInfoClassInstance.ProgressMax;
-                    changedDevice.Progress = ExtraInfoClassInstance.Progress;
+                    changedDevice.BundleUpdateFilename = storedParameters.UpdateBundleFilename;
+                    changedDevice.ModuleUpdateFilename = storedParameters.UpdateDataFilename;
+                    changedDevice.CurrentUpdateModule = storedParameters.UpdateHardwareAddress;
+                    changedDevice.LastUpdateResultStr = storedParameters.LastUpdateResultStr;
+                    changedDevice.LastUpdateResult = storedParameters.LastUpdateResult;
+                    changedDevice.ProgressMin = storedParameters.ProgressMin;
+                    changedDevice.ProgressMax = storedParameters.ProgressMax;
+                    changedDevice.Progress = storedParameters.Progress;
                     // ScannerLookupKey is only set on this restore path.
                     // clearScannerDeviceParamsCallBack uses it to drop the stored entry.
                     changedDevice.ScannerLookupKey = theKey;
-                    changedDevice.LogFilename = ExtraInfoClassInstance.LogFilename;
-                    changedDevice.UpdateStarted = ExtraInfoClassInstance.UpdateStarted;
-                    changedDevice.ModulesInstalled = ExtraInfoClassInstance.modulesInstalled;
-                    changedDevice.mainUpdateOnly = ExtraInfoClassInstance.mainUpdateOnly;
-                    changedDevice.IsWebUpdate = ExtraInfoClassInstance.IsWebUpdate;
+                    changedDevice.LogFilename = storedParameters.LogFilename;
+                    changedDevice.UpdateStarted = storedParameters.UpdateStarted;
+                    changedDevice.ModulesInstalled = storedParameters.modulesInstalled;
+                    changedDevice.mainUpdateOnly = storedParameters.mainUpdateOnly;
+                    changedDevice.IsWebUpdate = storedParameters.IsWebUpdate;
                     // MainForm uses FirstAttach = false to skip the interrupted-update prompt for
                     // a unit it already knows.
                     changedDevice.FirstAttach = false;

@@ -912,22 +912,22 @@ namespace HIDInterface
         public class UpdateLogRecord
         {
             public UpdateVersion versionBCD;
-            public UInt32 secondsSince2020;
+            public UInt32 secondsSince2022;
 
             public UpdateLogRecord()
             {
                 versionBCD = new UpdateVersion();
-                secondsSince2020 = 0;
+                secondsSince2022 = 0;
             }
 
             public DateTime GetDateTime() 
             { 
-              return ConvertFromHpxTimestamp(secondsSince2020);
+              return ConvertFromHpxTimestamp(secondsSince2022);
             }
 
             public void SetRecordTime( DateTime newTime)
             {
-              secondsSince2020 = SecondsSince(newTime);
+              secondsSince2022 = SecondsSince(newTime);
             }
         }
 
@@ -996,9 +996,9 @@ namespace HIDInterface
                     // only one response at a time!
                     _dataPacketTransmit.WaitAsync(READ_TIMEOUT_MSECS).Wait();
                     // then check for new response data of the hid usb device
-                    int readeBytes = HidApi.hid_read_timeout(_deviceHandle, _inbuf, (_usbPacketLen-1), 1);
+                    int readBytes = HidApi.hid_read_timeout(_deviceHandle, _inbuf, (_usbPacketLen-1), 1);
                     // check result
-                    if (readeBytes == (_usbPacketLen - 1)) // we have a response of predefined type
+                    if (readBytes == (_usbPacketLen - 1)) // we have a response of predefined type
                     {
                         // data returned
                         if (_busyReadAfterWrite && (_dataPacketReceived.CurrentCount == 0))  // make sure the response is returned to read after write offcourse, but only if it has not been popped by the read after write function
@@ -1016,7 +1016,7 @@ namespace HIDInterface
                         }
                     }
                     // check if we lost the device handle to the device
-                    else if (readeBytes < 0)
+                    else if (readBytes < 0)
                     {
                         // A negative hid_read_timeout result is taken as loss of the device. Its
                         // handle is closed, under the send lock so no write uses it meanwhile. From
@@ -1238,17 +1238,17 @@ namespace HIDInterface
             return result;
         }
 
-        public UpdateResult SendUpdateHexLine(ModuleHardwareAddress deviceAddress, string IntelHexArray, bool aProgramMode)
+        public UpdateResult SendUpdateHexLine(ModuleHardwareAddress deviceAddress, string intelHexLine, bool aProgramMode)
         {
             UpdateResult result = UpdateResult.CCMD_OK;
             // decode intel hex line and prepare binary bytes
-            if (IntelHexArray.Length > 10 && IntelHexArray.StartsWith(":"))
+            if (intelHexLine.Length > 10 && intelHexLine.StartsWith(":"))
             {
                 try
                 {
-                    var nrOfHexBytes = Int32.Parse(IntelHexArray.Substring(1, 2), System.Globalization.NumberStyles.HexNumber);
-                    var recordAddress = Int32.Parse(IntelHexArray.Substring(3, 4), System.Globalization.NumberStyles.HexNumber);
-                    var recordType = (IntelHexRecordType)Byte.Parse(IntelHexArray.Substring(7, 2), System.Globalization.NumberStyles.HexNumber);
+                    var nrOfHexBytes = Int32.Parse(intelHexLine.Substring(1, 2), System.Globalization.NumberStyles.HexNumber);
+                    var recordAddress = Int32.Parse(intelHexLine.Substring(3, 4), System.Globalization.NumberStyles.HexNumber);
+                    var recordType = (IntelHexRecordType)Byte.Parse(intelHexLine.Substring(7, 2), System.Globalization.NumberStyles.HexNumber);
 
                     // Binary layout: length, address high, address low, type, data bytes,
                     // checksum. That is the data length plus 5 bytes.
@@ -1262,7 +1262,7 @@ namespace HIDInterface
                     int Checksum = 0;
                     for (binLineIndex = 0; binLineIndex < nrOfHexBytes; binLineIndex++)
                     {
-                        binLine[binLineIndex + 4] = Byte.Parse(IntelHexArray.Substring(IntelHexIndex, 2), System.Globalization.NumberStyles.HexNumber);
+                        binLine[binLineIndex + 4] = Byte.Parse(intelHexLine.Substring(IntelHexIndex, 2), System.Globalization.NumberStyles.HexNumber);
                         Checksum += binLine[binLineIndex + 4];
                         IntelHexIndex += 2;
                     }
@@ -1271,7 +1271,7 @@ namespace HIDInterface
                     // For the end-of-file record ":00000001FF" the sum is 0x01, and -1 & 0xFF
                     // gives 0xFF, which matches.
                     Checksum = (-Checksum & 0xFF);
-                    if (Checksum == Int32.Parse(IntelHexArray.Substring(IntelHexIndex, 2), System.Globalization.NumberStyles.HexNumber))
+                    if (Checksum == Int32.Parse(intelHexLine.Substring(IntelHexIndex, 2), System.Globalization.NumberStyles.HexNumber))
                     {
                         binLine[binLineIndex + 4] = (byte)(Checksum & 0xFF);    // also provide correct checksum to the C code
                         result = SendUpdateBinaryLine(deviceAddress, binLine, aProgramMode);
@@ -2556,7 +2556,7 @@ namespace HIDInterface
                         // Each record is build, minor, major, signed result byte, then a
                         // little-endian timestamp, 8 bytes starting at offset 3.
                         newLogRecord.versionBCD.updateResult = (UpdateResult)((int)(sbyte)(_inbuf[byteIx + 6]));
-                        newLogRecord.secondsSince2020 = nrOfSecondsSince2022;
+                        newLogRecord.secondsSince2022 = nrOfSecondsSince2022;
                         result.Add(newLogRecord);
                         byteIx += 8;            // length of update log record is 8 bytes
                     }
@@ -2588,10 +2588,10 @@ namespace HIDInterface
             // Negative results are written as their two's-complement byte. CCMD_USER_CANCELLED
             // (-100) is written as 0x9C and read back the same through the sbyte cast.
             _outbuf[7] = (byte)newLogRecord.versionBCD.updateResult;
-            _outbuf[8] = (byte)(newLogRecord.secondsSince2020 & 0xFF);
-            _outbuf[9] = (byte)((newLogRecord.secondsSince2020 >> 8)  & 0xFF);
-            _outbuf[10] = (byte)((newLogRecord.secondsSince2020 >> 16) & 0xFF);
-            _outbuf[11] = (byte)(( newLogRecord.secondsSince2020>>24) & 0xFF);
+            _outbuf[8] = (byte)(newLogRecord.secondsSince2022 & 0xFF);
+            _outbuf[9] = (byte)((newLogRecord.secondsSince2022 >> 8)  & 0xFF);
+            _outbuf[10] = (byte)((newLogRecord.secondsSince2022 >> 16) & 0xFF);
+            _outbuf[11] = (byte)(( newLogRecord.secondsSince2022>>24) & 0xFF);
             if (ReadAfterWriteUsbCommand(ref _outbuf, ref _inbuf, 250))
             {
                 // check for response success

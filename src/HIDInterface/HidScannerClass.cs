@@ -280,8 +280,8 @@ namespace HIDInterface
                     foreach (HidDeviceLogic device in _hidDevices)
                         device.MarkedForDisconnected = true;
 
-                    foreach (UsbScanFilter scanList in _scanList)
-                        EnumerateUsbDevices(scanList.VendorID, scanList.ProductID);
+                    foreach (UsbScanFilter scanFilter in _scanList)
+                        EnumerateUsbDevices(scanFilter.VendorID, scanFilter.ProductID);
 
                     // Finds one marked device per pass and restarts the search after removing it,
                     // because deleting during the foreach would invalidate the enumerator.
