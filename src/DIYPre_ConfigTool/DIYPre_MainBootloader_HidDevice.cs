@@ -40,11 +40,11 @@ namespace DIYPre_ConfigTool
         public void InitUsb()
         {
             byte[] pData = new byte[usbPacketLength];
-            // Byte 0 is left at zero, byte 1 holds the command length (one byte), byte 2 is the
-            // command code 0x01, and byte 3 is an argument byte.
+            // Byte 0 is left at zero, byte 1 is the query command, byte 2 its sub-command, and
+            // byte 3 an argument byte.
             pData[0] = 0x00;
-            pData[1] = 0x01;  //Length of command.
-            pData[2] = 0x01;
+            pData[1] = (byte)DIYUSBCommands.USBCOM_USB_QUERY;
+            pData[2] = (byte)DIYUSBQUERYSubCommands.USBQRYSUBCMD_GET_INFO;
             pData[3] = 0x01;
             SendUsbCommand(ref pData);
         }
@@ -59,9 +59,8 @@ namespace DIYPre_ConfigTool
             byte[] inBuffer = new byte[usbPacketLength];
             //clear buffer
             Array.Clear(pData, 0, pData.Length);
-            //set length
-            pData[1] = 1;
-            pData[2] = 98;
+            pData[1] = (byte)DIYUSBCommands.USBCOM_USB_QUERY;
+            pData[2] = (byte)DIYUSBQUERYSubCommands.USBQRYSUBCMD_START_APPLICATION;
 
             // Success needs both a completed write-then-read and a zero in byte 1 of the reply; a
             // failed exchange leaves result false.

@@ -37,8 +37,8 @@ namespace DIYPre_ConfigTool
         {
             byte[] pData = new byte[usbPacketLength];
             pData[0] = 0x00;
-            pData[1] = 0x01;  //Length of command.
-            pData[2] = 0x01;
+            pData[1] = (byte)DIYUSBCommands.USBCOM_USB_QUERY;
+            pData[2] = (byte)DIYUSBQUERYSubCommands.USBQRYSUBCMD_GET_INFO;
             pData[3] = 0x01;
             SendUsbCommand(ref pData);
 
@@ -50,7 +50,7 @@ namespace DIYPre_ConfigTool
         {
             byte[] pData = new byte[usbPacketLength];
             pData[0] = 0x00;
-            pData[1] = 0x01;  //Length of command.
+            pData[1] = (byte)DIYUSBCommands.USBCOM_USB_QUERY;
             pData[2] = 0x03;
             (EditForm as EditDIYPREAMPForm).StartTimer();
             SendUsbCommand(ref pData);

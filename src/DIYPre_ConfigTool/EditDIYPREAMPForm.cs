@@ -31,7 +31,7 @@ namespace DIYPre_ConfigTool
                 msec = _stopWatch.ElapsedMilliseconds;
             }
             StringBuilder sb = new StringBuilder(325);
-            for (int i = 0; i < 65; ++i)
+            for (int i = 0; i < HidDevices.ARM_2_USB_BUFFER_LENGTH; ++i)
             {
                 sb.Append(String.Format("{0:D} ", data[i]));
             }
@@ -70,7 +70,7 @@ namespace DIYPre_ConfigTool
         public void WriteUSBOutMessage(ref byte[] bufOut)
         {
             StringBuilder sb = new StringBuilder(320);
-            for (int i = 0; i < 65; ++i)
+            for (int i = 0; i < HidDevices.USB_2_ARM_BUFFER_LENGTH; ++i)
                 sb.Append(bufOut[i].ToString("X2") + " ");
         }
 
@@ -928,9 +928,9 @@ namespace DIYPre_ConfigTool
             // The payload counts 1+3+2 header bytes. OR-ing 0x80 into byte 2 marks this as a read
             // request, as in every other read command here.
             byte payload = 1 + 3 + 2;
-            byte[] usbMessageOUT = new byte[65];
-            byte[] usbMessageIN = new byte[65];
-            usbMessageOUT[1] = 30;
+            byte[] usbMessageOUT = new byte[HidDevices.USB_2_ARM_BUFFER_LENGTH];
+            byte[] usbMessageIN = new byte[HidDevices.ARM_2_USB_BUFFER_LENGTH];
+            usbMessageOUT[1] = (byte)DIYUSBCommands.USBCOM_HWA_FRONTBOARD_CONFIGDATA;
             usbMessageOUT[2] = (byte)(payload | 0x80);
             usbMessageOUT[3] = (byte)(cmd);
             usbMessageOUT[4] = (byte)(whatStr);
@@ -944,7 +944,7 @@ namespace DIYPre_ConfigTool
                     int dataLength = 1;
                     // Scanning stops at index 65 if no terminator arrives, so the string holds at
                     // most 64 characters.
-                    while ((dataLength < 65) && (usbMessageIN[dataLength] != 0))
+                    while ((dataLength < HidDevices.ARM_2_USB_BUFFER_LENGTH) && (usbMessageIN[dataLength] != 0))
                     {
                         dataLength++;
                     }
@@ -1146,9 +1146,9 @@ namespace DIYPre_ConfigTool
         public byte[] getCustomLogo(ProgressBar pb)
         {
             byte payload = 1 + 3 + 2;
-            byte[] usbMessageOUT = new byte[65];
-            byte[] usbMessageIN = new byte[65];
-            usbMessageOUT[1] = 30;
+            byte[] usbMessageOUT = new byte[HidDevices.USB_2_ARM_BUFFER_LENGTH];
+            byte[] usbMessageIN = new byte[HidDevices.ARM_2_USB_BUFFER_LENGTH];
+            usbMessageOUT[1] = (byte)DIYUSBCommands.USBCOM_HWA_FRONTBOARD_CONFIGDATA;
             usbMessageOUT[2] = (byte)(payload | 0x80);
             usbMessageOUT[3] = (byte)(DIYUSBCommands.USBCOM_READLOGO);
             usbMessageOUT[4] = 0;
@@ -1201,9 +1201,9 @@ namespace DIYPre_ConfigTool
             // 6 header bytes plus 32 data bytes. Unlike the read commands, the 0x80 flag is not
             // set on byte 2 here.
             byte payload = 6 + 32;
-            byte[] usbMessageOUT = new byte[65];
-            byte[] usbMessageIN = new byte[65];
-            usbMessageOUT[1] = 30;
+            byte[] usbMessageOUT = new byte[HidDevices.USB_2_ARM_BUFFER_LENGTH];
+            byte[] usbMessageIN = new byte[HidDevices.ARM_2_USB_BUFFER_LENGTH];
+            usbMessageOUT[1] = (byte)DIYUSBCommands.USBCOM_HWA_FRONTBOARD_CONFIGDATA;
             usbMessageOUT[2] = payload;
             usbMessageOUT[3] = (byte)(DIYUSBCommands.USBCOM_WRITELOGO);
             usbMessageOUT[4] = 0;
@@ -1271,9 +1271,9 @@ namespace DIYPre_ConfigTool
         public bool getGlobalSettings(ref byte[] globalData, int nrOfBytes)
         {
             byte payload = 5; 
-            byte[] usbMessageOUT = new byte[65];
-            byte[] usbMessageIN = new byte[65];
-            usbMessageOUT[1] = 30;
+            byte[] usbMessageOUT = new byte[HidDevices.USB_2_ARM_BUFFER_LENGTH];
+            byte[] usbMessageIN = new byte[HidDevices.ARM_2_USB_BUFFER_LENGTH];
+            usbMessageOUT[1] = (byte)DIYUSBCommands.USBCOM_HWA_FRONTBOARD_CONFIGDATA;
             usbMessageOUT[2] = (byte)(payload | 0x80);
             usbMessageOUT[3] = (byte)(DIYUSBCommands.USBCOM_READEXTMEM);
             usbMessageOUT[4] = 2;
@@ -1297,9 +1297,9 @@ namespace DIYPre_ConfigTool
         public bool setGlobalSettings(byte[] newGlobalData)
         {
             byte payload = (byte)(5 + newGlobalData.Length); 
-            byte[] usbMessageOUT = new byte[65];
-            byte[] usbMessageIN = new byte[65];
-            usbMessageOUT[1] = 30;
+            byte[] usbMessageOUT = new byte[HidDevices.USB_2_ARM_BUFFER_LENGTH];
+            byte[] usbMessageIN = new byte[HidDevices.ARM_2_USB_BUFFER_LENGTH];
+            usbMessageOUT[1] = (byte)DIYUSBCommands.USBCOM_HWA_FRONTBOARD_CONFIGDATA;
             usbMessageOUT[2] = payload;
             usbMessageOUT[3] = (byte)(DIYUSBCommands.USBCOM_WRITEEXTMEM);
             usbMessageOUT[4] = 2;
@@ -1331,9 +1331,9 @@ namespace DIYPre_ConfigTool
             if ((presetNr > 0) && (presetNr <= 9))
             {
                 byte payload = 5; 
-                byte[] usbMessageOUT = new byte[65];
-                byte[] usbMessageIN = new byte[65];
-                usbMessageOUT[1] = 30;
+                byte[] usbMessageOUT = new byte[HidDevices.USB_2_ARM_BUFFER_LENGTH];
+                byte[] usbMessageIN = new byte[HidDevices.ARM_2_USB_BUFFER_LENGTH];
+                usbMessageOUT[1] = (byte)DIYUSBCommands.USBCOM_HWA_FRONTBOARD_CONFIGDATA;
                 usbMessageOUT[2] = (byte)(payload | 0x80);
                 usbMessageOUT[3] = (byte)(DIYUSBCommands.USBCOM_READEXTMEM);
                 usbMessageOUT[4] = (byte)(presetNr + 2);
@@ -1364,9 +1364,9 @@ namespace DIYPre_ConfigTool
             if ((presetNr > 0) && (presetNr <= 9))
             {
                 byte payload = (byte)(5 + newPresetData.Length);
-                byte[] usbMessageOUT = new byte[65];
-                byte[] usbMessageIN = new byte[65];
-                usbMessageOUT[1] = 30;
+                byte[] usbMessageOUT = new byte[HidDevices.USB_2_ARM_BUFFER_LENGTH];
+                byte[] usbMessageIN = new byte[HidDevices.ARM_2_USB_BUFFER_LENGTH];
+                usbMessageOUT[1] = (byte)DIYUSBCommands.USBCOM_HWA_FRONTBOARD_CONFIGDATA;
                 usbMessageOUT[2] = payload;
                 usbMessageOUT[3] = (byte)(DIYUSBCommands.USBCOM_WRITEEXTMEM);
 
@@ -1397,9 +1397,9 @@ namespace DIYPre_ConfigTool
         public bool getDeviceCloneInformation(ref byte fwVersion, ref byte volumeSize, ref byte globalSize, ref byte presetSize, ref byte numberOfPresets)
         {
             byte payload = 5;
-            byte[] usbMessageOUT = new byte[65];
-            byte[] usbMessageIN = new byte[65];
-            usbMessageOUT[1] = 30;
+            byte[] usbMessageOUT = new byte[HidDevices.USB_2_ARM_BUFFER_LENGTH];
+            byte[] usbMessageIN = new byte[HidDevices.ARM_2_USB_BUFFER_LENGTH];
+            usbMessageOUT[1] = (byte)DIYUSBCommands.USBCOM_HWA_FRONTBOARD_CONFIGDATA;
             usbMessageOUT[2] = (byte)(payload | 0x80);
             usbMessageOUT[3] = (byte)(DIYUSBCommands.USBCOM_READEXTMEM);
             usbMessageOUT[4] = 0;
@@ -1428,9 +1428,9 @@ namespace DIYPre_ConfigTool
         public bool getActualVolumeSetting(ref int actualVolumeIndex)
         {
             byte payload = 5; 
-            byte[] usbMessageOUT = new byte[65];
-            byte[] usbMessageIN = new byte[65];
-            usbMessageOUT[1] = 30;
+            byte[] usbMessageOUT = new byte[HidDevices.USB_2_ARM_BUFFER_LENGTH];
+            byte[] usbMessageIN = new byte[HidDevices.ARM_2_USB_BUFFER_LENGTH];
+            usbMessageOUT[1] = (byte)DIYUSBCommands.USBCOM_HWA_FRONTBOARD_CONFIGDATA;
             usbMessageOUT[2] = (byte)(payload | 0x80);
             usbMessageOUT[3] = (byte)(DIYUSBCommands.USBCOM_READEXTMEM);
             usbMessageOUT[4] = 1;
@@ -1451,9 +1451,9 @@ namespace DIYPre_ConfigTool
         public bool setActualVolumeSetting (int newVolumeIndex)
         {
             byte payload = 5 + 2;
-            byte[] usbMessageOUT = new byte[65];
-            byte[] usbMessageIN = new byte[65];
-            usbMessageOUT[1] = 30;
+            byte[] usbMessageOUT = new byte[HidDevices.USB_2_ARM_BUFFER_LENGTH];
+            byte[] usbMessageIN = new byte[HidDevices.ARM_2_USB_BUFFER_LENGTH];
+            usbMessageOUT[1] = (byte)DIYUSBCommands.USBCOM_HWA_FRONTBOARD_CONFIGDATA;
             usbMessageOUT[2] = payload;
             usbMessageOUT[3] = (byte)(DIYUSBCommands.USBCOM_WRITEEXTMEM);
             usbMessageOUT[4] = 1;
@@ -1483,9 +1483,9 @@ namespace DIYPre_ConfigTool
         {
             int newLength = newName.Length;
             byte payload = (byte)(6 + newLength + 1);
-            byte[] usbMessageOUT = new byte[65];
-            byte[] usbMessageIN = new byte[65];
-            usbMessageOUT[1] = 30;
+            byte[] usbMessageOUT = new byte[HidDevices.USB_2_ARM_BUFFER_LENGTH];
+            byte[] usbMessageIN = new byte[HidDevices.ARM_2_USB_BUFFER_LENGTH];
+            usbMessageOUT[1] = (byte)DIYUSBCommands.USBCOM_HWA_FRONTBOARD_CONFIGDATA;
             usbMessageOUT[2] = payload;
             usbMessageOUT[3] = (byte)(cmd);
             usbMessageOUT[4] = (byte)(whatStr);

@@ -91,13 +91,13 @@ namespace DIYPre_ConfigTool
                     this._updateInterrupted = false; // Assume all is ok
 
                     // When attached, always get the id and appl
-                    byte[] payload = new byte[65];
-                    byte[] returnpayload = new byte[65];
+                    byte[] payload = new byte[HidDevices.USB_2_ARM_BUFFER_LENGTH];
+                    byte[] returnpayload = new byte[HidDevices.ARM_2_USB_BUFFER_LENGTH];
 
-                    payload[0] = 0x00; // 0
-                    payload[1] = 0x01; // 1
-                    payload[2] = 0x01;
-                    payload[3] = 0x01;// 3
+                    payload[0] = 0x00;
+                    payload[1] = (byte)DIYUSBCommands.USBCOM_USB_QUERY;
+                    payload[2] = (byte)DIYUSBQUERYSubCommands.USBQRYSUBCMD_GET_INFO;
+                    payload[3] = 0x01;
                     // The device's answer lands in returnpayload, with a 100 timeout. On failure
                     // only a timeout line is logged.
                     if (device.ReadAfterWriteUsbCommand(ref payload, ref returnpayload, 100))

@@ -1355,7 +1355,7 @@ namespace HIDInterface
             byte[] _inbuf = new byte[ARM_2_USB_BUFFER_LENGTH];
             Array.Clear(_outbuf, 0, _outbuf.Length);
             _outbuf[1] = (byte)DIYUSBCommands.USBCOM_CONF_QUERYBOARDDATA;
-            _outbuf[2] = 1;
+            _outbuf[2] = (byte)DIYUSBQUERYSubCommands.USBQRYSUBCMD_GET_INFO;
             _outbuf[3] = (byte)deviceAddress;
             if (ReadAfterWriteUsbCommand(ref _outbuf, ref _inbuf, 100))
             {
@@ -1457,7 +1457,7 @@ namespace HIDInterface
             byte[] _inbuf = new byte[ARM_2_USB_BUFFER_LENGTH];
             Array.Clear(_outbuf, 0, _outbuf.Length);
             _outbuf[1] = (byte)DIYUSBCommands.USBCOM_CONF_QUERYBOARDDATA;
-            _outbuf[2] = 1;                                    // CopyCount
+            _outbuf[2] = (byte)DIYUSBQUERYSubCommands.USBQRYSUBCMD_GET_INFO;
             _outbuf[3] = (byte)(ModuleHardwareAddress.HW_ADDRESS_MAIN);
             if (ReadAfterWriteUsbCommand(ref _outbuf, ref _inbuf, 100))
             {
@@ -1533,8 +1533,7 @@ namespace HIDInterface
             byte[] _inbuf = new byte[ARM_2_USB_BUFFER_LENGTH];
             Array.Clear(_outbuf, 0, _outbuf.Length);
             _outbuf[1] = (byte)DIYUSBCommands.USBCOM_CONF_QUERYBOARDDATA;
-            // Copy count 5 here, against 1 in the plain status queries.
-            _outbuf[2] = 5;
+            _outbuf[2] = (byte)DIYUSBQUERYSubCommands.USBQRYSUBCMD_GET_MODULE_STATUS;
             _outbuf[3] = (byte)hwAddress;
             // Two attempts only (x = 1 and 2). The result says whether the module answered, not
             // what it reported.
@@ -1564,8 +1563,8 @@ namespace HIDInterface
             byte[] _inbuf = new byte[ARM_2_USB_BUFFER_LENGTH];
             _outbuf[0] = 0x00;
             _outbuf[1] = (byte)DIYUSBCommands.USBCOM_CONF_QUERYBOARDDATA;
-            _outbuf[2] = (byte)1;                                    // CopyCount
-            _outbuf[3] = (byte)1;
+            _outbuf[2] = (byte)DIYUSBQUERYSubCommands.USBQRYSUBCMD_GET_INFO;
+            _outbuf[3] = 1;
             if (ReadAfterWriteUsbCommand(ref _outbuf, ref _inbuf, 100))
             {
                 // Bit 1 of byte 12 is taken as the Bluetooth flag.
@@ -1790,7 +1789,7 @@ namespace HIDInterface
                 {
                     Array.Clear(_outbuf, 0, _outbuf.Length);
                     _outbuf[1] = (byte)DIYUSBCommands.USBCOM_CONF_QUERYBOARDDATA;
-                    _outbuf[2] = (byte)5;
+                    _outbuf[2] = (byte)DIYUSBQUERYSubCommands.USBQRYSUBCMD_GET_MODULE_STATUS;
                     _outbuf[3] = (byte)deviceAddress;
                     count = 0;
                     int timeout = 1000;

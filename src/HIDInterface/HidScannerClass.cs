@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 
 using System.Globalization;
+using DIYPre_ConfigTool;
 
 
 namespace HIDInterface
@@ -75,12 +76,12 @@ namespace HIDInterface
         public void SendDisconnectToAllDevices()
         {
             // The same buffers are reused for every device, so each reply overwrites inBuf; only
-            // the sends matter here. Command code 0x02 with a length of 1.
+            // the sends matter here.
             byte[] outBuf = new byte[USBPACKETLEN];
             byte[] inBuf = new byte[USBPACKETLEN];
             outBuf[0] = 0;
-            outBuf[1] = 1;
-            outBuf[2] = 0x02;
+            outBuf[1] = (byte)DIYUSBCommands.USBCOM_USB_QUERY;
+            outBuf[2] = (byte)DIYUSBQUERYSubCommands.USBQRYSUBCMD_PC_APP_CLOSED;
 
             lock (_deviceListLock)
             {
