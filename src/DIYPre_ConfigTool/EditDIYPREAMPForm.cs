@@ -200,7 +200,7 @@ namespace DIYPre_ConfigTool
                 {
                     if (_Owner.NewMajorVersion > -1 || _Owner.NewMinorVersion > -1 || _Owner.NewBuildVersion > -1)
                     {
-                        if (_Owner.BundleMajor != (int)255 && _Owner.BundleMinor != (int)255 && _Owner.BundleBuild != (int)255)
+                        if (_Owner.BundleMajor != 255 && _Owner.BundleMinor != 255 && _Owner.BundleBuild != 255)
                         {
                             bStartMostRecentUpdate.Text = string.Format("Update device with webversion v{0}.{1}.{2} (current v{3}.{4}.{5})", _Owner.NewMajorVersion, _Owner.NewMinorVersion, _Owner.NewBuildVersion, _Owner.BundleMajor, _Owner.BundleMinor, _Owner.BundleBuild);
                         }
@@ -228,7 +228,7 @@ namespace DIYPre_ConfigTool
                 }
                 else
                 {
-                    if (_Owner.BundleMajor != (int)255 && _Owner.BundleMinor != (int)255 && _Owner.BundleBuild != (int)255)
+                    if (_Owner.BundleMajor != 255 && _Owner.BundleMinor != 255 && _Owner.BundleBuild != 255)
                     {
                         bStartMostRecentUpdate.Text = string.Format("Update device with localversion v{0}.{1}.{2} (current v{3}.{4}.{5})", _Owner.NewMajorVersion, _Owner.NewMinorVersion, _Owner.NewBuildVersion, _Owner.BundleMajor, _Owner.BundleMinor, _Owner.BundleBuild);
                     }

@@ -558,8 +558,7 @@ namespace DIYPre_ConfigTool
                     {
                         try
                         {
-                            string[] aLines ={ };
-                            aLines = File.ReadAllLines(oemConfigFilename);
+                            string[] aLines = File.ReadAllLines(oemConfigFilename);
                             try
                             {
                                 File.Delete(oemConfigFilename);
@@ -699,8 +698,7 @@ namespace DIYPre_ConfigTool
             {
                 try
                 {
-                    string[] textLines = new string[1];
-                    textLines = File.ReadAllLines(msgFilename);
+                    string[] textLines = File.ReadAllLines(msgFilename);
                     if (textLines.Length > 0)
                     {
                         string messageBoxTitle = textLines[0];

@@ -168,7 +168,6 @@ namespace HIDInterface
         private Thread _readThread;
         private IntPtr _deviceHandle;
         private object sendUsbLock = new object();
-        private byte[] _outbuf;
         private bool _asyncReadOn;
         private readonly uint _usbPacketLen;
         private bool _deviceConnected;
@@ -393,7 +392,6 @@ namespace HIDInterface
         // progress callback used while sending update files
         public delegate bool updateProgress(int minValue, int maxValue, int progressValue, ModuleHardwareAddress currentModule, double moduleProgress);
 
-        private bool _usbWriteBusy;
         #endregion
 
         #region Send/receive functions and (private) support functions
@@ -1213,7 +1211,7 @@ namespace HIDInterface
                 {
                     // The device returns the result as a signed byte. For example, 0xF6 becomes
                     // -10, which is CCMD_HEX_REC_CRC_ERROR, and 0x00 becomes CCMD_OK.
-                    result = (UpdateResult)(int)(sbyte)(_inbuf[1]);                         // Result is directly in byte index 1 for main module
+                    result = (UpdateResult)(sbyte)_inbuf[1];                         // Result is directly in byte index 1 for main module
                 }
                 else
                 {
@@ -1225,7 +1223,7 @@ namespace HIDInterface
                     }
                     else
                     {
-                        result = (UpdateResult)(int)(sbyte)(_inbuf[2]);                   // returned result value is typed as a (signed) byte, convert to enum UpdateResult
+                        result = (UpdateResult)(sbyte)_inbuf[2];                   // returned result value is typed as a (signed) byte, convert to enum UpdateResult
                     }
                 }
             }
@@ -1307,7 +1305,7 @@ namespace HIDInterface
                 _outbuf[1] = (byte)deviceAddressToConfigData(deviceAddress);
                 // Length byte 5 for the module-addressed init, the same value used by
                 // StartBootloader and SignApplication.
-                _outbuf[2] = (byte)5;
+                _outbuf[2] = 5;
                 _outbuf[3] = (byte)(DIYUSBCommands.USBCOM_CONF_UPDATE_DATA);
                 _outbuf[4] = (byte)UpdateSubCommand.USC_InitUpdate;
             }
@@ -1321,7 +1319,7 @@ namespace HIDInterface
                 {
                     if (deviceAddress == ModuleHardwareAddress.HW_ADDRESS_MAIN)                        // Result is directly in the byte for the main module (value typed as a signed byte!)
                     {
-                        retval = (UpdateResult)(int)(sbyte)(_inbuf[1]);
+                        retval = (UpdateResult)(sbyte)_inbuf[1];
                     }
                     else
                     {
@@ -1331,7 +1329,7 @@ namespace HIDInterface
                         }
                         else
                         {
-                            retval = (UpdateResult)(int)(sbyte)(_inbuf[2]);                            // returned result value is typed as a (signed) byte, convert to enum UpdateResult
+                            retval = (UpdateResult)(sbyte)_inbuf[2];                            // returned result value is typed as a (signed) byte, convert to enum UpdateResult
                         }
                     }
                 }
@@ -1677,7 +1675,7 @@ namespace HIDInterface
                 byte[] inBuf = new byte[ARM_2_USB_BUFFER_LENGTH];
                 byte[] outBuf = new byte[USB_2_ARM_BUFFER_LENGTH];
                 Array.Clear(outBuf, 0, outBuf.Length);
-                outBuf[1] = (byte)deviceAddressToConfigData(ModuleHardwareAddress.HW_ADDRESS_FRONT); ;
+                outBuf[1] = (byte)deviceAddressToConfigData(ModuleHardwareAddress.HW_ADDRESS_FRONT);
                 // Length byte = 5 + each line + its terminator. All three lines must be non-null;
                 // pass "" for an unused line. Three 10-character lines give 38.
                 outBuf[2] = (byte)(5 + line1.Length + 1 + line2.Length + 1 + line3.Length + 1);     // Do not allow null input
@@ -1760,7 +1758,7 @@ namespace HIDInterface
                 {
                     result = true;
                     _outbuf[1] = (byte)deviceAddressToConfigData(deviceAddress);
-                    _outbuf[2] = (byte)5;
+                    _outbuf[2] = 5;
                     _outbuf[3] = (byte)DIYUSBCommands.USBCOM_CONFIG_DATA;
                     _outbuf[4] = (byte)RECOrderCommands.ROC_CONFIG_HPX_RESET_TO_BOOTLOADER;
                 }
@@ -2261,7 +2259,7 @@ namespace HIDInterface
             else
             {
                 _outbuf[1] = (byte)deviceAddressToConfigData(deviceAddress);
-                _outbuf[2] = (byte)5;
+                _outbuf[2] = 5;
                 _outbuf[3] = (byte)(DIYUSBCommands.USBCOM_CONF_UPDATE_DATA);
                 _outbuf[4] = (byte)(UpdateSubCommand.USC_SignApplication);
             }
@@ -2270,7 +2268,7 @@ namespace HIDInterface
             {
                 if (deviceAddress == ModuleHardwareAddress.HW_ADDRESS_MAIN)                                    // Result is directly in the byte for the main module (value typed as a signed byte!)
                 {
-                    if ((UpdateResult)(int)(sbyte)(_inbuf[1]) == UpdateResult.CCMD_OK)
+                    if ((UpdateResult)(sbyte)_inbuf[1] == UpdateResult.CCMD_OK)
                     {
                         applicationSigned = true;
                     }
@@ -2534,7 +2532,7 @@ namespace HIDInterface
             {
                 // Status 2 marks a reply that reaches the end of the log. Its records are still
                 // parsed.
-                if ((_inbuf[1] == 1) || (_inbuf[1] == (byte)0x02)) // Second condition checks on EOF record
+                if ((_inbuf[1] == 1) || (_inbuf[1] == 0x02)) // Second condition checks on EOF record
                 {
                     int byteIx = 0;
 
@@ -2554,7 +2552,7 @@ namespace HIDInterface
                         newLogRecord.versionBCD.major = _inbuf[byteIx + 5];
                         // Each record is build, minor, major, signed result byte, then a
                         // little-endian timestamp, 8 bytes starting at offset 3.
-                        newLogRecord.versionBCD.updateResult = (UpdateResult)((int)(sbyte)(_inbuf[byteIx + 6]));
+                        newLogRecord.versionBCD.updateResult = (UpdateResult)(sbyte)_inbuf[byteIx + 6];
                         newLogRecord.secondsSince2022 = nrOfSecondsSince2022;
                         result.Add(newLogRecord);
                         byteIx += 8;            // length of update log record is 8 bytes
@@ -2761,7 +2759,6 @@ namespace HIDInterface
 
             var recordType = (byte)hexRecordType;
 
-            int dataLen;
             int hexLineLen = 0;
             // ix indexes into data, and each portion advances it by lineLen.
             int ix = 0;
@@ -2833,7 +2830,6 @@ namespace HIDInterface
             // Send data to front
             // the end
             bool result = true;
-            List<byte> eBytes = new List<byte>();
             List<string> ihLines = new List<string>();
             if (File.Exists(filename))                                              // check the file
             {
@@ -2858,8 +2854,6 @@ namespace HIDInterface
                                     {
                                         if (inFileLine.StartsWith(":"))
                                         {
-                                            eBytes.Clear();
-                                            List<string> hexBytes = inFileLine.Split(' ').ToList();
                                             // Lines of 10 characters or fewer mark the file as
                                             // faulty, and a faulty file is not sent.
                                             if (inFileLine.Length > 10)           // this is a data-line (10 is minimum length for a limit indicator (:..0000) )
@@ -2886,10 +2880,10 @@ namespace HIDInterface
                                     buffer[2] = (byte)(fileDataSize >> 16 & 0xFF);
                                     buffer[3] = (byte)(fileDataSize >> 24 & 0xFF);
                                     // reserved for versioning
-                                    buffer[4] = (byte)0;
-                                    buffer[5] = (byte)0;
-                                    buffer[6] = (byte)0;
-                                    buffer[7] = (byte)0;
+                                    buffer[4] = 0;
+                                    buffer[5] = 0;
+                                    buffer[6] = 0;
+                                    buffer[7] = 0;
                                     // identification of the data block
                                     buffer[8] = (byte)'D';
                                     buffer[9] = (byte)'I';
@@ -2942,7 +2936,6 @@ namespace HIDInterface
         public bool SetDIGINSPImemory(string filename)
         {
             bool result = true;
-            List<byte> eBytes = new List<byte>();
             List<string> ihLines = new List<string>();
             if (File.Exists(filename))                                              // check the file
             {
@@ -2966,8 +2959,6 @@ namespace HIDInterface
                                     {
                                         if (inFileLine.StartsWith(":"))
                                         {
-                                            eBytes.Clear();
-                                            List<string> hexBytes = inFileLine.Split(' ').ToList();
                                             if (inFileLine.Length > 10)           // this is a data-line (10 is minimum length for a limit indicator (:..0000) )
                                             {
                                                 ihLines.Add(inFileLine);          // add the line
@@ -2993,10 +2984,10 @@ namespace HIDInterface
                                     buffer[2] = (byte)(fileDataSize >> 16 & 0xFF);
                                     buffer[3] = (byte)(fileDataSize >> 24 & 0xFF);
                                     // reserved for versioning
-                                    buffer[4] = (byte)0;
-                                    buffer[5] = (byte)0;
-                                    buffer[6] = (byte)0;
-                                    buffer[7] = (byte)0;
+                                    buffer[4] = 0;
+                                    buffer[5] = 0;
+                                    buffer[6] = 0;
+                                    buffer[7] = 0;
                                     // identification of the data block
                                     buffer[8] = (byte)'D';
                                     buffer[9] = (byte)'I';

@@ -197,7 +197,7 @@ namespace HIDInterface
         {
             // A default parameter in the constructor allows a null callback; the check skips the
             // call in that case.
-            if (_callbackAttachDetachEvent != null) _callbackAttachDetachEvent?.Invoke(device, state);
+            _callbackAttachDetachEvent?.Invoke(device, state);
         }
 
         // general case device enumeration
