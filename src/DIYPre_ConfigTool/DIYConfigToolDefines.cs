@@ -32,7 +32,7 @@ namespace DIYPre_ConfigTool
         USBCOM_WriteCloneInfo       = 0x5B,
         USBCOM_TEST                 = 0x63,
 
-        // Names under which the HID layer sends the commands above, and the commands added with it
+        // Names under which the HID layer sends the commands above, then the logo, update-log and config commands
         USBCOM_CONF_QUERYBOARDDATA  = USBCOM_USB_QUERY,
         USBCOM_CONF_UPDATE_DATA     = USBCOM_FW_UPDATE,
         OEMUSBCOM_CONFIG            = USBCOM_SERIALNUMBER,
